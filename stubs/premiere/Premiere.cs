@@ -32,8 +32,6 @@ static class Premiere
         public string Name;
         public List<Clip> Clips = new List<Clip>();
         public HashSet<Clip> Selected = new HashSet<Clip>();
-
-        public List<Clip> Selection() { return Clips.Where(Selected.Contains).ToList(); }
     }
 
     class Entry
@@ -187,7 +185,7 @@ static class Premiere
     // Runs while the progress window is up: the reports first, then about a second of work.
     static void Synchronize(Timeline line, string method)
     {
-        List<Clip> clips = line.Selection();
+        List<Clip> clips = line.Clips.Where(line.Selected.Contains).ToList();
         Window progress = Open(0, "Premiere Pro Progress", "Synchronizing");
         Open(progress.Handle, "msctls_progress32", "");
         List<Window> reports = clips.Where(c => c.Unreadable).Select(c =>
@@ -264,7 +262,7 @@ static class Premiere
         {
             case "EnumWindows": return string.Join(" ", windows.Where(t => t.Parent == 0).Select(t => t.Handle));
             case "EnumChildWindows": return string.Join(" ", windows.Where(c => c.Parent == n[0]).Select(c => c.Handle));
-            case "GetWindowThreadProcessId": return w == null ? "0 0" : "1 " + Process.GetCurrentProcess().Id;
+            case "GetWindowThreadProcessId": return w == null ? "0" : Process.GetCurrentProcess().Id.ToString();
             case "IsWindow":
             case "IsWindowVisible": return Flag(w != null);
             case "IsWindowEnabled": return Flag(w != null && Enabled(w));

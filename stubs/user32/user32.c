@@ -40,12 +40,6 @@ static int vask(long *out, int most, const char *format, va_list args)
 #define VASK(out, most, format, n) \
     va_list args; va_start(args, format); int n = vask(out, most, format, args); va_end(args)
 
-static int numbers(long *out, int most, const char *format, ...)
-{
-    VASK(out, most, format, n);
-    return n;
-}
-
 static long ask(const char *format, ...)
 {
     long v = 0;
@@ -82,10 +76,8 @@ int EnumChildWindows(intptr_t parent, EnumProc callback, intptr_t param)
 
 uint32_t GetWindowThreadProcessId(intptr_t h, uint32_t *pid)
 {
-    long ids[2] = { 0, 0 };
-    numbers(ids, 2, "GetWindowThreadProcessId %ld", (long)h);
-    *pid = (uint32_t)ids[1];
-    return (uint32_t)ids[0];
+    *pid = (uint32_t)ask("GetWindowThreadProcessId %ld", (long)h);
+    return *pid ? 1 : 0; /* one UI thread */
 }
 
 int IsWindowVisible(intptr_t h) { return (int)ask("IsWindowVisible %ld", (long)h); }
