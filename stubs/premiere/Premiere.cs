@@ -50,7 +50,7 @@ static class Premiere
     static readonly object gate = new object();
     static readonly List<Window> windows = new List<Window>();
     static readonly List<Timeline> timelines = new List<Timeline>();
-    static readonly Queue<long[]> posted = new Queue<long[]>();
+    static readonly Queue<Tuple<DateTime, long[]>> posted = new Queue<Tuple<DateTime, long[]>>();
     static Timeline focused;
     static Window dialog;
     static int next = MAIN, foreground;
@@ -276,7 +276,7 @@ static class Premiere
             case "GetMenuString": return Units(item == null ? "" : item.Text);
             case "SendMessage": return Message(w, n[1], n[2]).ToString();
             case "PostMessage":
-                posted.Enqueue(n);
+                posted.Enqueue(Tuple.Create(DateTime.UtcNow.AddMilliseconds(150), n));
                 return Flag(w != null);
             case "SetForegroundWindow":
                 if (w != null && w.Parent == 0) foreground = w.Handle;
@@ -308,16 +308,16 @@ static class Premiere
         focused = timelines.FirstOrDefault();
         if (focused != null) focused.Selected.UnionWith(focused.Clips);
         Open(0, "Premiere Pro", "Adobe Premiere Pro");
-        // The UI thread: it gets to the posted messages every tenth of a second.
+        // The UI thread: it gets to each posted message about 0.15 s after it was posted.
         new Thread(delegate()
         {
             while (true)
             {
-                Thread.Sleep(100);
+                Thread.Sleep(10);
                 lock (gate)
-                    while (posted.Count > 0)
+                    while (posted.Count > 0 && posted.Peek().Item1 <= DateTime.UtcNow)
                     {
-                        long[] m = posted.Dequeue();
+                        long[] m = posted.Dequeue().Item2;
                         Message(Find(m[0]), m[1], m[2]);
                     }
             }
