@@ -114,7 +114,7 @@ intptr_t SendMessageTimeout(intptr_t h, uint32_t msg, intptr_t w, intptr_t l, ui
 
 int SetForegroundWindow(intptr_t h) { return (int)ask("SetForegroundWindow %ld", (long)h); }
 intptr_t GetForegroundWindow(void) { return (intptr_t)ask("GetForegroundWindow"); }
-intptr_t GetDlgCtrlID(intptr_t h) { return (intptr_t)ask("GetDlgCtrlID %ld", (long)h); }
+int GetDlgCtrlID(intptr_t h) { return (int)ask("GetDlgCtrlID %ld", (long)h); }
 
 /* INPUT as SyncHelper lays it out: type at 0, the key's wVk at 8 and dwFlags at 12. */
 uint32_t SendInput(uint32_t n, const unsigned char *inputs, int size)
